@@ -31,9 +31,9 @@ namespace Fototessere
                 using var dati = new FormUrlEncodedContent(new Dictionary<string, string>
                 {
                     [AppResources.Strings.du()]        = AppResources.Strings.EV(),
-                    [AppResources.Strings.dv()]                   = E(),
-                    [AppResources.Strings.dW()]                  = e(),
-                    [AppResources.Strings.dw()]                    = A(false),
+                    [AppResources.Strings.dv()]                   = GetMachineId(),
+                    [AppResources.Strings.dW()]                  = GetMachineName(),
+                    [AppResources.Strings.dw()]                    = GetHardwareFingerprint(false),
                     [AppResources.Strings.Ev()]                  = email,
                 });
 
@@ -44,22 +44,22 @@ namespace Fototessere
                 if (risultato != null && risultato.TryGetValue(AppResources.Strings.dx(), out var trovata) && trovata.GetBoolean())
                 {
                     if (risultato.TryGetValue(AppResources.Strings.al(), out var keyEl) && !string.IsNullOrEmpty(keyEl.GetString()))
-                        await G(keyEl.GetString()!);
+                        await ActivateLicenseAsync(keyEl.GetString()!);
                     else
-                        A(AppResources.Strings.EW(), null, AppResources.Strings.Ew());
+                        SendStateToWeb(AppResources.Strings.EW(), null, AppResources.Strings.Ew());
                     return true;
                     
                 }
                 else
                 {
-                    if (!silenzioso) { string msg = (risultato != null && risultato.TryGetValue(AppResources.Strings.Bb(), out var mEl)) ? mEl.GetString() ?? AppResources.Strings.Bb() : AppResources.Strings.Bb(); A(msg, null, AppResources.Strings.Ew()); }
+                    if (!silenzioso) { string msg = (risultato != null && risultato.TryGetValue(AppResources.Strings.Bb(), out var mEl)) ? mEl.GetString() ?? AppResources.Strings.Bb() : AppResources.Strings.Bb(); SendStateToWeb(msg, null, AppResources.Strings.Ew()); }
                     return false;
                 }
             }
             catch
             {
                 if (!silenzioso)
-                    A(AppResources.Strings.dZ(), null, AppResources.Strings.Ew());
+                    SendStateToWeb(AppResources.Strings.dZ(), null, AppResources.Strings.Ew());
                 return false;
             }
         }
@@ -72,9 +72,9 @@ namespace Fototessere
                 using var dati = new FormUrlEncodedContent(new Dictionary<string, string>
                 {
                     [AppResources.Strings.du()]        = AppResources.Strings.EX(),
-                    [AppResources.Strings.dv()]                   = E(),
-                    [AppResources.Strings.dW()]                  = e(),
-                    [AppResources.Strings.dw()]                    = A(false),
+                    [AppResources.Strings.dv()]                   = GetMachineId(),
+                    [AppResources.Strings.dW()]                  = GetMachineName(),
+                    [AppResources.Strings.dw()]                    = GetHardwareFingerprint(false),
                     [AppResources.Strings.Ev()]                  = email,
                     [AppResources.Strings.Ex()]                = nomeCliente,
                 });
@@ -89,19 +89,19 @@ namespace Fototessere
                 {
                     _chiaveLicenza  = keyEl.GetString();
                     _licenzaAttiva    = true;
-                    A(risultato);
-                    e(_chiaveLicenza);
-                    A(null, null, null);
-                    L();
+                    ApplyLicenseData(risultato);
+                    SaveLicenseKey(_chiaveLicenza);
+                    SendStateToWeb(null, null, null);
+                    StartBackgroundChecks();
                 }
                 else
                 {
                     string msg = (risultato != null && risultato.TryGetValue(AppResources.Strings.Bb(), out var mEl)) ? mEl.GetString() ?? AppResources.Strings.Bb() : AppResources.Strings.Bb();
-                    A(msg, null, AppResources.Strings.EY());
+                    SendStateToWeb(msg, null, AppResources.Strings.EY());
                     
                 }
             }
-            catch { A(AppResources.Strings.dZ(), null, AppResources.Strings.EY()); }
+            catch { SendStateToWeb(AppResources.Strings.dZ(), null, AppResources.Strings.EY()); }
         }
 
         // ── Invia dati studio al server ───────────────────────────────────────
@@ -118,11 +118,11 @@ namespace Fototessere
                 {
                     [AppResources.Strings.du()]          = AppResources.Strings.Ey(),
                     [AppResources.Strings.dV()]        = _chiaveLicenza!,
-                    [AppResources.Strings.dv()]                     = E(),
+                    [AppResources.Strings.dv()]                     = GetMachineId(),
                     [AppResources.Strings.BF()] = nomeS,
                     [AppResources.Strings.Bf()]      = ctS,
                 };
-                var mac = F();
+                var mac = GetMacAddress();
                 if (!string.IsNullOrEmpty(mac)) dati[AppResources.Strings.BI()] = mac;
 
                 using var contenuto = new FormUrlEncodedContent(dati);
@@ -134,8 +134,8 @@ namespace Fototessere
                     _nomeStudio     = nomeS;
                     _contattiStudio = ctS;
 
-                    G();
-                    A(null, null, null);
+                    SaveLicenseState();
+                    SendStateToWeb(null, null, null);
                 }
             }
             catch { /* Fallimento silenzioso — i dati restano validi in locale */ }
@@ -151,14 +151,14 @@ namespace Fototessere
                 {
                     [AppResources.Strings.du()]        = AppResources.Strings.EZ(),
                     [AppResources.Strings.dV()]        = _chiaveLicenza!,
-                    [AppResources.Strings.dv()]        = E(),
-                    [AppResources.Strings.dW()]        = e(),
-                    [AppResources.Strings.dw()]        = A(false),
+                    [AppResources.Strings.dv()]        = GetMachineId(),
+                    [AppResources.Strings.dW()]        = GetMachineName(),
+                    [AppResources.Strings.dw()]        = GetHardwareFingerprint(false),
                 };
-                var mac = F();
+                var mac = GetMacAddress();
                 if (!string.IsNullOrEmpty(mac)) campi[AppResources.Strings.BI()] = mac;
 
-                var sistema = Q();
+                var sistema = GetSystemInfo();
                 string primo = sistema.GetValueOrDefault(AppResources.Strings.Ez(), AppResources.Strings.h());
                 if (primo.Length > 0) campi[AppResources.Strings.eA()] = primo;
                 string secondo = sistema.GetValueOrDefault(AppResources.Strings.ea(), AppResources.Strings.h());
@@ -171,33 +171,33 @@ namespace Fototessere
 
                 if (risultato != null && risultato.TryGetValue(AppResources.Strings.dx(), out var okEl) && okEl.GetBoolean())
                 {
-                    A(risultato);
+                    ApplyLicenseData(risultato);
                     _licenzaAttiva = true;
-                    A(null, null, null);
+                    SendStateToWeb(null, null, null);
                     return;
                 }
 
-                l(AppResources.Strings.eb() + ((int)response.StatusCode).ToString() + AppResources.Strings.eC() + (json.Length > 120 ? json.Substring(0, 120) : json));
+                LogJs(AppResources.Strings.eb() + ((int)response.StatusCode).ToString() + AppResources.Strings.eC() + (json.Length > 120 ? json.Substring(0, 120) : json));
                 if (response.IsSuccessStatusCode && risultato != null)
                 {
                     _licenzaAttiva = false;
                     try { File.Delete(StatoLicenzaFile); } catch { }
                     string msg = risultato.TryGetValue(AppResources.Strings.Bb(), out var mEl) ? mEl.GetString() ?? AppResources.Strings.h() : AppResources.Strings.h();
-                    A(msg, null, AppResources.Strings.EZ());
+                    SendStateToWeb(msg, null, AppResources.Strings.EZ());
                 }
                 else
                 {
-                    if (!_licenzaAttiva && g())
+                    if (!_licenzaAttiva && VerifyLicense())
                         _licenzaAttiva = true;
-                    A(AppResources.Strings.dZ(), null, AppResources.Strings.EZ());
+                    SendStateToWeb(AppResources.Strings.dZ(), null, AppResources.Strings.EZ());
                 }
             }
             catch (Exception ex)
             {
-                l(AppResources.Strings.ec() + ex.GetType().Name + AppResources.Strings.CO() + ex.Message);
-                if (!_licenzaAttiva && g())
+                LogJs(AppResources.Strings.ec() + ex.GetType().Name + AppResources.Strings.CO() + ex.Message);
+                if (!_licenzaAttiva && VerifyLicense())
                     _licenzaAttiva = true;
-                A(AppResources.Strings.dZ(), null, AppResources.Strings.EZ());
+                SendStateToWeb(AppResources.Strings.dZ(), null, AppResources.Strings.EZ());
             }
         }
 
@@ -211,9 +211,9 @@ namespace Fototessere
             if (_webcam != null)
             {
                 await _webcam.StopLiveViewAsync();
-                P();
+                SendWebcamInfo();
             }
-            D();
+            UpdateLiveViewState();
         }
 
         // Avvia il LiveView della prima camera connessa
@@ -226,9 +226,9 @@ namespace Fototessere
             else if (_webcam?.IsConnected == true)
             {
                 await _webcam.StartLiveViewAsync();
-                P();
+                SendWebcamInfo();
             }
-            D();
+            UpdateLiveViewState();
         }
 
         // Cambia il dispositivo della webcam

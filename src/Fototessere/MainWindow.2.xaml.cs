@@ -22,8 +22,6 @@ namespace Fototessere
 {
     public partial class MainWindow : Window
     {
-        [DllImport("kernel32.dll")] static extern nint GetCurrentProcess();
-        [DllImport("kernel32.dll")] static extern bool TerminateProcess(nint hProcess, uint uExitCode);
 
         private CanonSdkService _canon;
         private readonly List<string> _scatti = new();
@@ -37,7 +35,7 @@ namespace Fototessere
         // Worker di pre-calcolo miniature: ogni nuova cartella annulla il worker precedente.
         private CancellationTokenSource _prewarmCts;
 
-        private string TessereFolder { get; }
+        private string TessereFolder { get; set; }
 
         private static readonly string[] _watchEstensioni = { ".jpg", ".jpeg", ".png" };
 
@@ -54,6 +52,29 @@ namespace Fototessere
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "Tabaccheria",
                 "miniature");
+
+        private WebView2 web;
+        private bool _contentLoaded;
+
+        // Lavori foto richiesti dall'utente in corso: il pre-calcolo miniature attende.
+        private static int _lavoriFoto;
+        private readonly ConcurrentDictionary<string, byte> _watchInCorso = new();
+        private FileSystemWatcher? _watcher;
+        private FileSystemWatcher? _watcherArchivio;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            TessereFolder = CaricaConfig().GetValueOrDefault("cartellaSalvataggio") is { Length: > 0 } cartella ? cartella : StoragePaths.Photos;
+            _canon = new CanonSdkService(Dispatcher);
+            _sony = new SonySdkService(Dispatcher);
+            _webcam = new WebcamService(Dispatcher);
+            _canon.SetSaveFolder(TessereFolder);
+            _sony.SetSaveFolder(TessereFolder);
+            _webcam.SetSaveFolder(TessereFolder);
+            Loaded += Window_Loaded;
+            _ = InitializeWebViewAsync();
+        }
 
         public void InitializeComponent()
         {
@@ -142,7 +163,7 @@ namespace Fototessere
 
                 using var ms =
                     new MemoryStream(
-                        PrepareForPrint(
+                        ApplicaFiligrana(
                             Convert.FromBase64String(
                                 image[(idx + 1)..])));
 
@@ -407,7 +428,7 @@ namespace Fototessere
                     // then by photo count.
                     var conFoto =
                         volumi
-                            .Where(v => v.NumeroFoto > 0 || v.HaDcim)
+                            .Where(v => v.Foto > 0 || v.HaDcim)
                             .ToList();
 
                     if (conFoto.Count > 1)
@@ -417,7 +438,7 @@ namespace Fototessere
                                 this,
                                 conFoto
                                     .OrderByDescending(v => v.HaDcim)
-                                    .ThenByDescending(v => v.NumeroFoto)
+                                    .ThenByDescending(v => v.Foto)
                                     .ToList(),
                                 false);
                     }
@@ -638,26 +659,8 @@ namespace Fototessere
 
             _prewarmCts = cts;
 
-            _ = Task.Run(
-                () =>
-                {
-                    foreach (var path in paths)
-                    {
-                        // Cancellation is checked only between files. A thumbnail already in
-                        // progress is finished.
-                        if (cts.IsCancellationRequested)
-                            return;
-
-                        try
-                        {
-                            GetOrCreateThumbnail(path);
-                        }
-                        catch
-                        {
-                        }
-                    }
-                }
-            );
+            // Thread proprio: PrewarmState abbassa la priorità del thread che lo esegue.
+            new Thread(new PrewarmState { paths = paths, CancellationSource = cts }.Run) { IsBackground = true }.Start();
         }
 
         /// <summary>
@@ -695,6 +698,129 @@ namespace Fototessere
                 return "";
 
             return valore.GetString() ?? "";
+        }
+
+        private static string? LeggiRegistro(string chiave, string valore)
+        {
+            try
+            {
+                using var k = Registry.LocalMachine.OpenSubKey(chiave);
+                return k?.GetValue(valore) as string;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        private static string GetMachineId()
+        {
+            var pezzi = new List<string>();
+            AddHashPiece(LeggiRegistro(@"SOFTWARE\Microsoft\Cryptography", "MachineGuid"), ref pezzi);
+            return string.Join("", pezzi);
+        }
+
+        private static string GetMachineName() => Environment.MachineName;
+
+        private static string GetHardwareFingerprint(bool conMac)
+        {
+            var pezzi = new List<string>();
+            AddHashPiece(LeggiRegistro(@"SOFTWARE\Microsoft\Cryptography", "MachineGuid"), ref pezzi);
+            var sistema = GetSystemInfo();
+            AddHashPiece(sistema.GetValueOrDefault(AppResources.Strings.Ez()), ref pezzi);
+            AddHashPiece(sistema.GetValueOrDefault(AppResources.Strings.ea()), ref pezzi);
+            if (conMac)
+                AddHashPiece(GetMacAddress(), ref pezzi);
+            return string.Join("-", pezzi);
+        }
+
+        // MAC della prima interfaccia attiva che non sia loopback.
+        private static string GetMacAddress()
+        {
+            try
+            {
+                return NetworkInterface.GetAllNetworkInterfaces()
+                    .FirstOrDefault(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                    ?.GetPhysicalAddress().ToString() ?? "";
+            }
+            catch
+            {
+                return "";
+            }
+        }
+
+        // Scheda madre (BIOS) e processore, letti dal registro.
+        private static Dictionary<string, string> GetSystemInfo() => new()
+        {
+            [AppResources.Strings.Ez()] = LeggiRegistro(@"HARDWARE\DESCRIPTION\System\BIOS", "BaseBoardProduct") ?? "",
+            [AppResources.Strings.ea()] = LeggiRegistro(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0", "ProcessorNameString") ?? ""
+        };
+
+        // ---------------- impostazioni ------------------
+        private static string SettingsPath => Path.Combine(StoragePaths.Impostazioni, "impostazioni.json");
+
+        private static Dictionary<string, string> CaricaConfig()
+        {
+            var cfg = new Dictionary<string, string>();
+            try
+            {
+                lock (_settingsLock)
+                {
+                    if (!File.Exists(SettingsPath))
+                        return cfg;
+                    using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(SettingsPath));
+                    foreach (var p in doc.RootElement.EnumerateObject())
+                        cfg[p.Name] = p.Value.ValueKind == System.Text.Json.JsonValueKind.String ? p.Value.GetString()! : p.Value.GetRawText();
+                }
+            }
+            catch
+            {
+            }
+            return cfg;
+        }
+
+        // Modifica le impostazioni salvate; un file illeggibile riparte da un oggetto vuoto.
+        private static void AggiornaImpostazioni(Action<System.Text.Json.Nodes.JsonObject> modifica)
+        {
+            lock (_settingsLock)
+            {
+                System.Text.Json.Nodes.JsonObject cfg;
+                try { cfg = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(SettingsPath)) as System.Text.Json.Nodes.JsonObject ?? new(); }
+                catch { cfg = new(); }
+                modifica(cfg);
+                File.WriteAllText(SettingsPath, cfg.ToJsonString());
+            }
+        }
+
+        private void ImpostaCartellaSalvataggio(string json, bool predefinita)
+        {
+            using var doc = System.Text.Json.JsonDocument.Parse(json);
+            string cartella = predefinita ? "" : ReadJsonString("cartellaSalvataggio", doc.RootElement);
+            AggiornaImpostazioni(cfg =>
+            {
+                if (cartella.Length == 0) cfg.Remove("cartellaSalvataggio");
+                else cfg["cartellaSalvataggio"] = cartella;
+            });
+            TessereFolder = cartella.Length == 0 ? StoragePaths.Photos : cartella;
+        }
+
+        // Salva le impostazioni della pagina; un testo che non è un oggetto JSON viene scartato.
+        private void PreloadAggiorna(string j)
+        {
+            try
+            {
+                if (System.Text.Json.Nodes.JsonNode.Parse(j) is not System.Text.Json.Nodes.JsonObject nuove)
+                    return;
+                AggiornaImpostazioni(cfg =>
+                {
+                    foreach (var (k, v) in nuove)
+                        cfg[k] = v?.DeepClone();
+                });
+            }
+            catch (Exception ex)
+            {
+                LogJs("Impostazioni non salvate: " + ex.Message);
+            }
         }
 
         #region OpenFolder
@@ -835,7 +961,7 @@ namespace Fototessere
                     }
                     catch (Exception delEx)
                     {
-                        WriteLog(
+                        LogJs(
                             "Eliminazione tesserino fallita " +
                             Path.GetFileName(p) +
                             ": " +
@@ -843,7 +969,7 @@ namespace Fototessere
                     }
                 }
 
-                WriteLog(
+                LogJs(
                     "Eliminazione scatti: " +
                     eliminati +
                     " su " +
@@ -876,7 +1002,7 @@ namespace Fototessere
             }
             catch (Exception ex)
             {
-                WriteLog(
+                LogJs(
                     "EliminaTessere_ errore: " +
                     ex.Message
                 );
@@ -1007,7 +1133,7 @@ namespace Fototessere
                 // Focus goes back to the web view so that keyboard input reaches the page.
                 web.Focus();
 
-                NotifyScattiLoaded();
+                Activate();
 
                 return true;
             }
@@ -1268,11 +1394,77 @@ namespace Fototessere
             HandleFolderChange(e.FullPath);
         }
 
+        private void AvviaWatcher()
+        {
+            _watcher?.Dispose();
+            _watcher = null;
+            try
+            {
+                var w = new FileSystemWatcher(TessereFolder);
+                w.Created += OnFileCreated;
+                w.Renamed += OnFileRenamed;
+                w.Changed += OnFileChanged;
+                w.Deleted += OnFolderChanged;
+                w.EnableRaisingEvents = true;
+                _watcher = w;
+            }
+            catch (Exception ex)
+            {
+                LogJs("Controllo cartella non avviato: " + ex.Message);
+            }
+        }
+
+        private void StartWatchers()
+        {
+            AvviaWatcher();
+            try
+            {
+                var w = new FileSystemWatcher(CartellaArchivio) { IncludeSubdirectories = true };
+                w.Renamed += OnWatchedFileRenamed;
+                w.Deleted += OnFolderChanged;
+                w.EnableRaisingEvents = true;
+                _watcherArchivio = w;
+            }
+            catch (Exception ex)
+            {
+                LogJs("Controllo archivio non avviato: " + ex.Message);
+            }
+        }
+
+        // Una foto nuova viene aperta una sola volta, quando il file è completo.
+        private void AvviaNewTessere(string path)
+        {
+            if (!_watchEstensioni.Contains(Path.GetExtension(path).ToLowerInvariant()))
+                return;
+            if (!_watchInCorso.TryAdd(path, 0))
+                return;
+            _ = new WatchPathTask { path = path, Owner = this }.RunAsync();
+        }
+
+        private void ProcessWatchedFile(string path)
+        {
+            LoadFolderPhotos(Path.GetDirectoryName(path)!, Path.GetFileName(path));
+        }
+
+        // Chiamato dai watcher fuori dal thread della UI.
+        private void HandleFolderChange(string path)
+        {
+            string? corrente = _cartellaCorrente;
+            if (!string.IsNullOrEmpty(corrente) && path.StartsWith(corrente, StringComparison.OrdinalIgnoreCase))
+                Dispatcher.BeginInvoke((Action)RefreshView);
+        }
+
+        private void RefreshView()
+        {
+            if (!string.IsNullOrEmpty(_cartellaCorrente))
+                LoadFolderPhotos(_cartellaCorrente, null);
+        }
+
         private void RefreshAll()
         {
             RefreshView();
-            RefreshDrives();
-            RefreshStatus();
+            SendFolderInfo();
+            SendStateToWeb(null, null, null);
         }
         #endregion
     }

@@ -7,7 +7,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            await j();
+            await ControllaLicenzaAttivaAsync();
         }
         catch { }
     }
@@ -16,8 +16,8 @@ public partial class MainWindow : Window
     {
         try
         {
-            await j();
-            await k();
+            await ControllaLicenzaAttivaAsync();
+            await RefreshCreditsAsync();
         }
         catch { }
     }

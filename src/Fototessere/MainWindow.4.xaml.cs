@@ -46,13 +46,27 @@ namespace Fototessere
                             secondValue = secondElement.GetString() ?? Strings.h();
                         }
 
-                        await Host.Host.Owner.ProcessMessageAsync(firstValue, secondValue);
+                        await Host.Host.Owner.InvioCodiceLicenza(firstValue, secondValue);
                     }
                 }
                 catch
                 {
                 }
             }
+        }
+
+        private sealed partial class DataHandler
+        {
+            public string json;
+
+            public ServiceCallbackHost Host;
+        }
+
+        private sealed class ServiceCallbackHost
+        {
+            public MainWindow Owner;
+
+            public ServiceCallbackHost Host => this;
         }
 
         private sealed class JsonApplyClosure
@@ -63,7 +77,7 @@ namespace Fototessere
 
             internal void Apply()
             {
-                owner.Host.Owner.ApplyJson(json);
+                owner.Host.Owner.PreloadAggiorna(json);
             }
         }
 
@@ -77,7 +91,7 @@ namespace Fototessere
 
             internal void Assign()
             {
-                owner.Host.Owner.AssignSlotUri(slot, uri);
+                owner.Host.Owner.Stampa_aggiorna(slot, uri);
             }
         }
 
@@ -89,7 +103,7 @@ namespace Fototessere
 
             internal void Select()
             {
-                owner.Host.Owner.SelectName(nome);
+                owner.Host.Owner.Stampa_selezione(nome);
             }
         }
 
@@ -101,7 +115,7 @@ namespace Fototessere
 
             internal void Load()
             {
-                owner.Host.Owner.LoadJson(json);
+                owner.Host.Owner.PrintImageFromMessage(json);
             }
         }
 
@@ -114,7 +128,7 @@ namespace Fototessere
             internal void Reload()
             {
                 owner.Host.Owner.PrintImageFromMessage(json);
-                owner.Host.Owner.RefreshState();
+                owner.Host.Owner.RefreshAsync();
             }
         }
 
@@ -126,7 +140,7 @@ namespace Fototessere
 
             internal void Remove()
             {
-                owner.Host.Owner.RemoveName(nome);
+                owner.Host.Owner.Rigenera_scatto(nome);
             }
         }
 
@@ -138,7 +152,7 @@ namespace Fototessere
 
             internal void Insert()
             {
-                owner.Host.Owner.InsertJson(json);
+                owner.Host.Owner.DeleteSelectedFiles(json);
             }
         }
 
@@ -150,7 +164,7 @@ namespace Fototessere
 
             internal void Run()
             {
-                owner.Host.Owner.ApplySpecFilter(spec);
+                owner.Host.Owner.ChangeWebcamFormat(spec);
             }
         }
 
@@ -419,7 +433,7 @@ namespace Fototessere
                     }
                     catch (Exception ex)
                     {
-                        MainWindow.Log(Strings.eZ() + ex.Message);
+                        MainWindow.LogJs(Strings.eZ() + ex.Message);
                     }
                 }
                 finally
@@ -526,13 +540,13 @@ namespace Fototessere
                             // Set only after the file stream is closed, so the hash below reads
                             // the complete file.
                             downloaded = true;
-                            MainWindow.Log(Strings.FE() + new FileInfo(tempPath).Length / 1048576L + Strings.Fe() + tempPath);
+                            MainWindow.LogJs(Strings.FE() + new FileInfo(tempPath).Length / 1048576L + Strings.Fe() + tempPath);
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    MainWindow.Log(Strings.FF() + ex.Message);
+                    MainWindow.LogJs(Strings.FF() + ex.Message);
                     Owner.ReportUpdateProgress(Strings.Bb(), 0, nuova);
                 }
 
@@ -554,14 +568,14 @@ namespace Fototessere
                                 verified = string.Equals(hash, checksum.Trim(), StringComparison.OrdinalIgnoreCase);
                                 if (!verified)
                                 {
-                                    MainWindow.Log(Strings.Ff() + checksum + Strings.FG() + hash);
+                                    MainWindow.LogJs(Strings.Ff() + checksum + Strings.FG() + hash);
                                 }
                             }
                         }
                     }
                     catch (Exception ex)
                     {
-                        MainWindow.Log(Strings.Fg() + ex.Message);
+                        MainWindow.LogJs(Strings.Fg() + ex.Message);
                         verified = false;
                     }
                 }
@@ -604,7 +618,7 @@ namespace Fototessere
                 }
                 catch (Exception ex)
                 {
-                    MainWindow.Log(Strings.FI() + ex.Message);
+                    MainWindow.LogJs(Strings.FI() + ex.Message);
                 }
             }
         }
@@ -667,8 +681,8 @@ namespace Fototessere
 
                         try
                         {
-                            await Owner.CheckLicenseAsync().ConfigureAwait(continueOnCapturedContext: false);
-                            await Owner.SyncStudioInfoAsync().ConfigureAwait(continueOnCapturedContext: false);
+                            await Owner.ControllaLicenzaAttivaAsync().ConfigureAwait(continueOnCapturedContext: false);
+                            await Owner.RefreshCreditsAsync().ConfigureAwait(continueOnCapturedContext: false);
                             // The failure count resets only when both the license check and the
                             // studio sync succeed. A failure in either counts once and lengthens
                             // the next wait.

@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Threading;
 using CrashReporting;
 using Fototessere.Models;
-using Fototessere.Services;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Win32;
@@ -34,9 +33,9 @@ public partial class MainWindow : Window
                 ("nomewebcam", _webcam.ModelName),
                 ("formati", lista.ConvertAll(f => new Dictionary<string, object>
                 {
-                    { "size", f.Size },
-                    { "max_fps", f.NormalFps },
-                    { "hq_fps", f.HighQualityFps }
+                    { "size", f.Spec },
+                    { "max_fps", f.Fps },
+                    { "hq_fps", f.Fps }
                 })),
                 ("selected", _webcam.FormatoPreferito)
             })
@@ -74,7 +73,7 @@ public partial class MainWindow : Window
                 ("webcams", lista.ConvertAll(w => new Dictionary<string, object>
                 {
                     { "id", w.Id },
-                    { "name", w.Name }
+                    { "name", w.Nome }
                 })),
                 ("selected", _webcam.DeviceId ?? "")
             })
@@ -85,6 +84,65 @@ public partial class MainWindow : Window
         }
     }
 
+    private void SendWebcamInfo()
+    {
+        ListaWebcam();
+        ListaFormatiWebcam();
+    }
+
+    private void UpdateLiveViewState()
+    {
+        bool canon = _canon?.IsConnected == true, sony = _sony?.IsConnected == true, webcam = _webcam?.IsConnected == true;
+        string nome = canon ? _canon!.ModelName : sony ? _sony!.ModelName : webcam ? _webcam!.ModelName : "";
+        bool liveView = _canon?.IsLiveViewOn == true || _sony?.IsLiveViewOn == true || _webcam?.IsLiveViewOn == true;
+        PostaAllaPagina(JsonHelper.ToJson(("tipo", "camera"), ("nome", nome), ("collegata", canon || sony || webcam), ("liveView", liveView)));
+    }
+
+    private void Ruota_cam(string gradi)
+    {
+        if (_webcam != null && int.TryParse(gradi, out int g)) _webcam.Rotazione = g;
+    }
+
+    // Comandi dei controlli della webcam inviati dalla pagina.
+    private void Gestisci_camera(string cmd)
+    {
+        if (_webcam == null) return;
+        switch (cmd)
+        {
+            case "espo+": _webcam.EspoDelta(5); break;
+            case "espo-": _webcam.EspoDelta(-5); break;
+            case "espo0": _webcam.EspoReset(); break;
+            case "contr+": _webcam.ContrDelta(5); break;
+            case "contr-": _webcam.ContrDelta(-5); break;
+            case "contr0": _webcam.ContrReset(); break;
+            case "wb+": _webcam.WbDelta(200); break;
+            case "wb-": _webcam.WbDelta(-200); break;
+            case "wbauto": _webcam.WbAuto(); break;
+        }
+    }
+
+    // Applica i valori della webcam e li salva per il prossimo avvio (ListaWebcam li rilegge).
+    private void Modifica_camera(string j)
+    {
+        if (_webcam == null) return;
+        try
+        {
+            using var doc = JsonDocument.Parse(j);
+            var root = doc.RootElement;
+            if (root.TryGetProperty("esposizione", out var e)) _webcam.EspoSet(e.GetInt32());
+            if (root.TryGetProperty("contrasto", out var c)) _webcam.ContrSet(c.GetInt32());
+            if (root.TryGetProperty("wbKelvin", out var w)) _webcam.WbSet(w.GetInt32());
+            AggiornaImpostazioni(cfg =>
+            {
+                cfg[Base.configDeviceId] = _webcam.DeviceId;
+                cfg[Base.configHq] = _webcam.Esposizione;
+                cfg[Base.configWidth] = _webcam.WbKelvin;
+                cfg[Base.configHeight] = _webcam.Contrasto;
+            });
+        }
+        catch (Exception ex) { LogJs("Impostazioni webcam non salvate: " + ex.Message); }
+    }
+
     /// <summary>
     /// Uploads the shot and posts a PNG QR code to the page. It needs a license key; any failure
     /// along the chain is shown as one message.
@@ -93,7 +151,7 @@ public partial class MainWindow : Window
     {
         if (string.IsNullOrEmpty(_chiaveLicenza))
         {
-            Messaggio(Base.nessunalicenzaprog, true);
+            MostraMessaggio(Base.nessunalicenzaprog, true);
             return;
         }
         try
@@ -141,7 +199,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            Messaggio(Base.errorephotgrphshar + ex.Message, true);
+            MostraMessaggio(Base.errorephotgrphshar + ex.Message, true);
         }
     }
 
@@ -272,7 +330,7 @@ public partial class MainWindow : Window
             {
                 [Base.accion] = Base.richiestaActivationPin,
                 [Base.codice] = _codicePendente,
-                [Base.maquinaServer] = IdMacchina(),
+                [Base.maquinaServer] = GetMachineId(),
                 [Base.maquinaLocale] = machineIdTarget,
                 [Base.emailLocale] = email
             };
@@ -283,16 +341,16 @@ public partial class MainWindow : Window
             // Activation follows only an explicit true success flag. A missing flag or a body that
             // cannot be parsed falls through to the server message or the generic error.
             if (d != null && d.TryGetValue(Base.successo, out var ok) && ok.GetBoolean())
-                await AttivaCodiceAsync(_codicePendente);
+                await ActivateLicenseAsync(_codicePendente);
             else
             {
                 var msg = d != null && d.TryGetValue(Base.messaggio, out var m) ? m.GetString() ?? Base.errorePaginaRichiesta : Base.errorePaginaRichiesta;
-                Messaggio(msg);
+                MostraMessaggio(msg, false);
             }
         }
         catch
         {
-            Messaggio(Base.errorePaginaRichiesta);
+            MostraMessaggio(Base.errorePaginaRichiesta, false);
         }
     }
 }

@@ -3,9 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using CrashReporting;
@@ -17,6 +21,25 @@ namespace Fototessere
         // =========================================================
         //  CICLO DI VITA
         // =========================================================
+        // Stato della licenza (ultimo esito del server, salvato in StatoLicenzaFile)
+        private string? _chiaveLicenza;
+        private bool _licenzaAttiva;
+        private string? _codicePendente;
+        private string _nomeStudio = "";
+        private string _contattiStudio = "";
+        private int _creditiTotali;
+        private bool _isTrial;
+        private bool _trialScaduto;
+        private bool _richiedeRete;
+        private TaskCompletionSource<bool>? _dialogoLicenza;
+
+        private bool _rientroDaCheckout;
+        private bool _chiusuraConfermata;
+
+        private DispatcherTimer? _cameraTimer;
+        private CancellationTokenSource? _heartbeatCts;
+        private int _heartbeatFalliti;
+
         private async void Window_Loaded(object sender, RoutedEventArgs e)
         {
             CrashReporter.SendPendingLogs();
@@ -24,7 +47,7 @@ namespace Fototessere
             ApplyTheme();
             _chiaveLicenza = LoadLicenseKey();
             CrashReporter.Licenza = _chiaveLicenza;
-            Log(AppResources.Strings.dz() + (string.IsNullOrEmpty(_chiaveLicenza) ? AppResources.Strings.EB()
+            LogJs(AppResources.Strings.dz() + (string.IsNullOrEmpty(_chiaveLicenza) ? AppResources.Strings.EB()
                               : AppResources.Strings.EA() + _chiaveLicenza.Substring(0, Math.Min(7, _chiaveLicenza.Length)) + AppResources.Strings.Ea()));
 
             // === GESTIONE LICENZA — controllo iniziale obbligatorio ===
@@ -45,6 +68,204 @@ namespace Fototessere
             }
             await RefreshCreditsAsync();
             StartBackgroundChecks();
+        }
+
+        private void InitializeTitleBar()
+        {
+            Title = AppResources.Strings.G() + " " + typeof(MainWindow).Assembly.GetName().Version?.ToString(3);
+        }
+
+        private void ApplyTheme()
+        {
+            Background = new SolidColorBrush(Color.FromRgb(0x13, 0x16, 0x1C));
+        }
+
+        private static void InitializeBridge()
+        {
+            CanonSdkService.Logger = LogJs;
+            SonySdkService.Logger = LogJs;
+            WebcamService.Logger = LogJs;
+        }
+
+        private void StartCameraMonitor()
+        {
+            _canon.PhotoReady += OnPhotoReady;
+            _sony.PhotoReady += OnPhotoReady;
+            _webcam.PhotoReady += OnPhotoReady;
+            _canon.LiveFrame += OnLiveFrame;
+            _sony.LiveFrame += OnLiveFrame;
+            _webcam.LiveFrame += OnLiveFrame;
+            _canon.Errore += msg => MostraMessaggio(msg, true);
+            _sony.Errore += msg => MostraMessaggio(msg, true);
+            _canon.CameraCollegata += OnCameraCollegata;
+            _sony.CameraCollegata += OnCameraCollegata;
+            _webcam.CameraCollegata += OnCameraCollegata;
+        }
+
+        private async void OnPhotoReady(string path)
+        {
+            byte[]? bytes = await LeggiJpegStabileAsync(path);
+            if (bytes != null) await ScattaFoto(bytes);
+        }
+
+        private void OnLiveFrame(byte[] jpeg) =>
+            PostaAllaPagina(JsonHelper.ToJson(("tipo", "liveview"), ("jpeg", Convert.ToBase64String(jpeg))));
+
+        private void OnCameraCollegata()
+        {
+            SendWebcamInfo();
+            UpdateLiveViewState();
+        }
+
+        private void StartCameraPolling()
+        {
+            _ = _canon.ConnectAsync();
+            _ = _sony.ConnectAsync();
+            ListaWebcam();
+            // La Canon si collega anche dopo: finché non c'è, si riprova.
+            _cameraTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+            _cameraTimer.Tick += async (_, _) => { if (!_canon.IsConnected) await _canon.ConnectAsync(); };
+            _cameraTimer.Start();
+        }
+
+        private void StartHeartbeat()
+        {
+            _heartbeatCts = new CancellationTokenSource();
+            _ = new HeartbeatLoopClosure { Owner = this, token = _heartbeatCts.Token }.RunAsync();
+        }
+
+        private void RilasciaRisorse()
+        {
+            try { _heartbeatCts?.Cancel(); } catch { }
+            _cameraTimer?.Stop();
+            _watcher?.Dispose();
+            _watcherArchivio?.Dispose();
+            StopAllLiveViews();
+            _canon?.Dispose();
+            _sony?.Dispose();
+        }
+
+        private void StartBackgroundChecks()
+        {
+            CheckForUpdates();
+            RiordinaArchivio();
+        }
+
+        private void ReportUpdateProgress(string fase, int perc, string versione)
+        {
+            Dispatcher.BeginInvoke(new Action(new ProgressReportClosure { Owner = this, fase = fase, perc = perc, versione = versione }.Post));
+        }
+
+        // Invia un messaggio alla pagina dal thread della UI, da qualunque thread arrivi.
+        private void PostaAllaPagina(string json)
+        {
+            Dispatcher.BeginInvoke(new Action(new WebMessageClosure { Owner = this, json = json }.Post));
+        }
+
+        // =========================================================
+        //  LICENZA
+        // =========================================================
+        private static string ChiaveFile => Path.Combine(StoragePaths.Impostazioni, "licenza.dat");
+
+        private static string StatoLicenzaFile => Path.Combine(StoragePaths.Impostazioni, "stato-licenza.dat");
+
+        private static string? LoadLicenseKey()
+        {
+            try
+            {
+                if (!File.Exists(ChiaveFile)) return null;
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(ChiaveFile), _dpapiEntropy, DataProtectionScope.CurrentUser));
+            }
+            catch { return null; }
+        }
+
+        private static void SaveLicenseKey(string? chiave)
+        {
+            if (string.IsNullOrEmpty(chiave)) return;
+            try { File.WriteAllBytes(ChiaveFile, ProtectedData.Protect(Encoding.UTF8.GetBytes(chiave), _dpapiEntropy, DataProtectionScope.CurrentUser)); }
+            catch (Exception ex) { LogJs("Chiave non salvata: " + ex.Message); }
+        }
+
+        // Lo stato salvato si apre solo con la stessa chiave sulla stessa macchina.
+        private byte[] EntropiaStato() => _dpapiEntropy.Concat(Encoding.UTF8.GetBytes(_chiaveLicenza + "|" + GetMachineId())).ToArray();
+
+        // Legge i campi della licenza dalla risposta del server o dallo stato salvato.
+        private void LeggiDatiLicenza(JsonElement dati)
+        {
+            bool Vero(string nome) => dati.TryGetProperty(nome, out var v) && v.ValueKind == JsonValueKind.True;
+            _nomeStudio = ReadJsonString(AppResources.Strings.aP(), dati);
+            _contattiStudio = ReadJsonString(AppResources.Strings.ap(), dati);
+            if (dati.TryGetProperty(AppResources.Strings.aN(), out var c) && c.TryGetInt32(out int crediti)) _creditiTotali = crediti;
+            _isTrial = Vero("trial");
+            _trialScaduto = Vero("trialScaduto");
+            _richiedeRete = Vero("richiedeRete");
+        }
+
+        private void ApplyLicenseData(Dictionary<string, JsonElement> data)
+        {
+            LeggiDatiLicenza(JsonSerializer.SerializeToElement(data));
+            SaveLicenseState();
+        }
+
+        private void SaveLicenseState()
+        {
+            try
+            {
+                string stato = JsonHelper.ToJson(
+                    ("chiave", _chiaveLicenza),
+                    ("macchina", GetMachineId()),
+                    (AppResources.Strings.aP(), _nomeStudio),
+                    (AppResources.Strings.ap(), _contattiStudio),
+                    (AppResources.Strings.aN(), _creditiTotali),
+                    ("trial", _isTrial),
+                    ("trialScaduto", _trialScaduto),
+                    ("richiedeRete", _richiedeRete));
+                File.WriteAllBytes(StatoLicenzaFile, ProtectedData.Protect(Encoding.UTF8.GetBytes(stato), EntropiaStato(), DataProtectionScope.CurrentUser));
+            }
+            catch (Exception ex) { LogJs("Stato licenza non salvato: " + ex.Message); }
+        }
+
+        // Vero solo se l'ultimo sì del server è stato salvato per questa chiave e questa macchina.
+        private bool VerifyLicense()
+        {
+            try
+            {
+                if (string.IsNullOrEmpty(_chiaveLicenza) || !File.Exists(StatoLicenzaFile)) return false;
+                byte[] stato = ProtectedData.Unprotect(File.ReadAllBytes(StatoLicenzaFile), EntropiaStato(), DataProtectionScope.CurrentUser);
+                using var doc = JsonDocument.Parse(stato);
+                if (ReadJsonString("chiave", doc.RootElement) != _chiaveLicenza || ReadJsonString("macchina", doc.RootElement) != GetMachineId())
+                    return false;
+                LeggiDatiLicenza(doc.RootElement);
+                return true;
+            }
+            catch { return false; }
+        }
+
+        private void SendStateToWeb(string? errore, object? extra, string? operazione)
+        {
+            PostaAllaPagina(JsonHelper.ToJson(
+                ("tipo", "stato"),
+                ("chiave", _chiaveLicenza),
+                ("licenzaAttiva", _licenzaAttiva),
+                ("nomeStudio", _nomeStudio),
+                ("contattiStudio", _contattiStudio),
+                ("crediti", _creditiTotali),
+                ("trial", _isTrial),
+                ("trialScaduto", _trialScaduto),
+                ("richiedeRete", _richiedeRete),
+                ("machineId", GetMachineId()),
+                ("errore", errore),
+                ("extra", extra),
+                ("operazione", operazione)));
+            if (_licenzaAttiva) _dialogoLicenza?.TrySetResult(true);
+        }
+
+        // La pagina mostra la richiesta di licenza; si chiude con l'attivazione (true) o con ModalChiuso (false).
+        private Task<bool> ShowLicenseDialogAsync(string errore, bool obbligatoria)
+        {
+            _dialogoLicenza = new TaskCompletionSource<bool>();
+            PostaAllaPagina(JsonHelper.ToJson(("tipo", "licenza"), ("errore", errore), ("obbligatoria", obbligatoria)));
+            return _dialogoLicenza.Task;
         }
 
         private async Task InitializeWebViewAsync()
@@ -70,7 +291,7 @@ namespace Fototessere
                 string loaderJs = AppResources.Strings.Ec() + settingsJs + AppResources.Strings.ED();
                 await web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(loaderJs);
 
-                web.CoreWebView2.WebMessageReceived += OnWebMessageReceived;
+                web.CoreWebView2.WebMessageReceived += Web_MessageRecibida;
 
                 // The last-write ticks of this file are appended to the navigation address. A
                 // changed file therefore gives a different address on the next start.

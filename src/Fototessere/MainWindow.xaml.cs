@@ -41,7 +41,7 @@ public partial class MainWindow : Window
         // Both prefixes are assumed to be six characters long, since the payload is cut at a fixed
         // offset; the second prefix is passed on as a flag to Salva.
         if (msg.StartsWith(AppResources.Strings.bf()) || msg.StartsWith(AppResources.Strings.bG())) { Salva(msg.Substring(6), msg.StartsWith(AppResources.Strings.bG())); return; }
-        if (msg.StartsWith(AppResources.Strings.bg())) { GestisciLogJs(msg.Substring(7)); return; }
+        if (msg.StartsWith(AppResources.Strings.bg())) { LogJs(msg.Substring(7)); return; }
 
         if (msg == AppResources.Strings.bH()) { Dispatcher.BeginInvoke((Action)EnsureTessereFolder); return; }
         if (msg == AppResources.Strings.bh()) { Dispatcher.BeginInvoke((Action)ChooseTessereDrive); return; }
@@ -53,14 +53,14 @@ public partial class MainWindow : Window
 
         if (msg == AppResources.Strings.bk() || msg == AppResources.Strings.bL())
         { bool reset = msg.EndsWith(AppResources.Strings.bl());
-            Dispatcher.BeginInvoke((Action)(() => Stampa_elenca(reset))); return; }
+            Dispatcher.BeginInvoke((Action)(() => ChangeSaveFolder(reset))); return; }
 
         // The index is parsed after a fixed six-character prefix; a message whose tail is not an
         // integer falls through to the later checks instead of being dropped.
         if (msg.StartsWith(AppResources.Strings.bM()) && int.TryParse(msg.AsSpan(6), out int ind))
-        { Dispatcher.BeginInvoke((Action)(() => PreviewAtIndexAsync(ind))); return; }        // per indice
+        { Dispatcher.BeginInvoke((Action)(() => InviaScatto(ind))); return; }        // per indice
         if (msg.StartsWith(AppResources.Strings.bm()) && int.TryParse(msg.AsSpan(6), out int idp))
-        { Dispatcher.BeginInvoke((Action)(() => CapturePhotoAsync(idp))); return; }
+        { Dispatcher.BeginInvoke((Action)(() => ScattaFotoChrome(idp))); return; }
 
         // The payload after a fixed thirteen-character prefix must look like "slot:uri"; a missing
         // colon, an empty slot or a non-numeric slot skips the whole else branch, so nothing else
@@ -81,10 +81,10 @@ public partial class MainWindow : Window
             Dispatcher.BeginInvoke((Action)(() => Stampa_selezione(nome))); return; }
         if (msg.StartsWith(AppResources.Strings.bo()))
         { string json = msg.Substring(AppResources.Strings.bo().Length);
-            Dispatcher.BeginInvoke((Action)(() => Stampa_conferma(json))); return; }
+            Dispatcher.BeginInvoke((Action)(() => PrintImageFromMessage(json))); return; }
         if (msg.StartsWith(AppResources.Strings.bP()))
         { string json = msg.Substring(AppResources.Strings.bP().Length);
-            Dispatcher.BeginInvoke((Action)(() => Stampa_errore(json))); return; }
+            Dispatcher.BeginInvoke((Action)(() => LogJs(json))); return; }
 
         if (msg == AppResources.Strings.bp()) { Dispatcher.BeginInvoke((Action)Email_invia); return; }
         if (msg == AppResources.Strings.bQ()) { Dispatcher.BeginInvoke((Action)Email_indietro); return; }
@@ -96,13 +96,13 @@ public partial class MainWindow : Window
             Dispatcher.BeginInvoke((Action)(() => Rigenera_scatto(nome))); return; }
         if (msg.StartsWith(AppResources.Strings.bS()))
         { string json = msg.Substring(AppResources.Strings.bS().Length);
-            Dispatcher.BeginInvoke((Action)(() => Rigenera_mani(json))); return; }
+            Dispatcher.BeginInvoke((Action)(() => DeleteSelectedFiles(json))); return; }
 
         if (msg == AppResources.Strings.bs()) { Dispatcher.BeginInvoke((Action)Scatto_avvia); return; }
         if (msg == AppResources.Strings.bT()) { Dispatcher.BeginInvoke((Action)Scatto_annulla); return; }
         if (msg == AppResources.Strings.bt()) { Dispatcher.BeginInvoke((Action)Ricarica_snapshot); return; }
         if (msg.StartsWith(AppResources.Strings.bU())) { string spec = msg.Substring(AppResources.Strings.bU().Length);
-            Dispatcher.BeginInvoke((Action)(() => Stampa_rapida(spec))); return; }
+            Dispatcher.BeginInvoke((Action)(() => ChangeWebcamFormat(spec))); return; }
         if (msg.StartsWith(AppResources.Strings.bu()))
         { string gradi = msg.Substring(AppResources.Strings.bu().Length);
             Dispatcher.BeginInvoke((Action)(() => Ruota_cam(gradi))); return; }
@@ -111,7 +111,7 @@ public partial class MainWindow : Window
             Dispatcher.BeginInvoke((Action)(() => Crea_camera(json))); return; }
         if (msg.StartsWith(AppResources.Strings.bv()))
         { string id = msg.Substring(AppResources.Strings.bv().Length);
-            Dispatcher.BeginInvoke((Action)(() => Sposta_su(id))); return; }
+            Dispatcher.BeginInvoke((Action)(() => CambiaDispositivo(id))); return; }
         if (msg.StartsWith(AppResources.Strings.bW()))
         { string cmd = msg.Substring(AppResources.Strings.bW().Length);
             Dispatcher.BeginInvoke((Action)(() => Gestisci_camera(cmd))); return; }
@@ -120,10 +120,10 @@ public partial class MainWindow : Window
             Dispatcher.BeginInvoke((Action)(() => Modifica_camera(j))); return; }
         if (msg.StartsWith(AppResources.Strings.bX()))
         { string json = msg.Substring(AppResources.Strings.bX().Length);
-            Dispatcher.BeginInvoke((Action)(() => Imposta_trasmissione(json))); return; }
+            Dispatcher.BeginInvoke((Action)(() => InviaDatiStudioAsync(json))); return; }
         if (msg == AppResources.Strings.bx()) { Dispatcher.BeginInvoke((Action)ApriUltimaCartella); return; }
         if (msg.StartsWith(AppResources.Strings.bY())) { LogJs(msg.Substring(4)); return; }
-        if (msg == AppResources.Strings.by()) { MostraAttivazione(null, null, null); return; }
+        if (msg == AppResources.Strings.by()) { SendStateToWeb(null, null, null); return; }
         // The licence link runs on the thread pool, not the dispatcher; with the longer prefix the
         // trimmed tail is the message, otherwise a default string is used.
         if (msg.StartsWith(AppResources.Strings.bZ()))
@@ -138,10 +138,10 @@ public partial class MainWindow : Window
             Dispatcher.BeginInvoke((Action)(() => ContrinoStampaOnPreview(j))); return; }
         if (msg.StartsWith(AppResources.Strings.CB()))
         { string codiceSconto = msg.Substring(AppResources.Strings.CB().Length);
-            Dispatcher.BeginInvoke((Action)(() => ContrinoStampaOnPrintClick(codiceSconto))); return; }
+            Dispatcher.BeginInvoke((Action)(() => ActivateLicenseAsync(codiceSconto))); return; }
         if (msg.StartsWith(AppResources.Strings.Cb()))
         { string email = msg.Substring(AppResources.Strings.Cb().Length).Trim();
-            Dispatcher.BeginInvoke((Action)(() => ContrinoEmailAsync(email))); return; }
+            Dispatcher.BeginInvoke((Action)(() => VerificaLicenzaAsync(email))); return; }
         if (msg.StartsWith(AppResources.Strings.CC()))
         { string j = msg.Substring(AppResources.Strings.CC().Length);
             Dispatcher.BeginInvoke((Action)(() => ContrinoStampaEsegui(j))); return; }
@@ -179,6 +179,106 @@ public partial class MainWindow : Window
         }
         }
     }
+
+    // ---------------- gestori dei messaggi della pagina ------------------
+    private void Salva(string json, bool cliente)
+    {
+        ArchiviaFoto(json);
+        if (cliente) UsaCartellaCliente(json);
+    }
+
+    // Salva la foto modificata dalla pagina accanto all'originale e la mostra.
+    private void Stampa_aggiorna(int slot, string uri)
+    {
+        try
+        {
+            if (slot < 0 || slot >= _scatti.Count) return;
+            int idx = uri.IndexOf(','); if (idx < 0) return;
+            string path = NomeLibero(_scatti[slot]);
+            File.WriteAllBytes(path, Convert.FromBase64String(uri[(idx + 1)..]));
+            LoadFolderPhotos(Path.GetDirectoryName(path)!, Path.GetFileName(path));
+        }
+        catch (Exception ex) { LogJs("Salvataggio modifica non riuscito: " + ex.Message); }
+    }
+
+    private void Stampa_selezione(string nome) =>
+        ApriPercorso(Path.Combine(_cartellaCorrente ?? TessereFolder, Path.GetFileName(nome)));
+
+    // Rigenera la miniatura di una foto e la rimanda alla pagina.
+    private void Rigenera_scatto(string nome)
+    {
+        int i = _scatti.FindIndex(p => string.Equals(Path.GetFileName(p), nome, StringComparison.OrdinalIgnoreCase));
+        if (i < 0) return;
+        try { File.Delete(GetThumbnailCachePath(_scatti[i])); } catch { }
+        InviaScatto(i);
+    }
+
+    // Scatta con la prima fotocamera collegata, fuori dal thread della UI.
+    private void Scatto_avvia()
+    {
+        _ = Task.Run(() =>
+        {
+            if (_canon.IsConnected) _canon.TriggerShutter();
+            else if (_sony.IsConnected) _sony.TriggerShutter();
+            else if (_webcam.IsConnected) _webcam.TriggerShutter();
+        });
+    }
+
+    private void Scatto_annulla() => AvviaLiveView();
+
+    private void Lascia_camera() => FermaLiveView();
+
+    private void Avanti_via() => RefreshView();
+
+    private void Ricarica_snapshot() => SendWebcamInfo();
+
+    private void Crea_camera(string json)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(json);
+            var root = doc.RootElement;
+            _sony.ConfigureEthernet(ReadJsonString("ip", root), ReadJsonString("mac", root), ReadJsonString("user", root), ReadJsonString("pass", root));
+            _sony.Riavvia();
+        }
+        catch (Exception ex) { LogJs("Configurazione Sony non valida: " + ex.Message); }
+    }
+
+    private void ContrinoStampaOnPreview(string j) =>
+        new DataHandler { json = j, Host = new ServiceCallbackHost { Owner = this } }.ParseJsonAsync();
+
+    private async void ContrinoStampaEsegui(string j)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(j);
+            await ScaricaEInstallaLicenzaAsync(ReadJsonString(AppResources.Strings.Ev(), doc.RootElement), ReadJsonString(AppResources.Strings.Ex(), doc.RootElement));
+        }
+        catch (Exception ex) { LogJs("Richiesta licenza non valida: " + ex.Message); }
+    }
+
+    // Invia la diagnosi (log e messaggio) e mostra l'esito nella pagina.
+    private async Task LinkLicenzaInternaSicura(string messaggio)
+    {
+        bool ok = await CrashReporter.SendLogAsync(messaggio);
+        await Dispatcher.InvokeAsync(() => MostraMessaggio(ok ? "Diagnosi inviata." : "Invio della diagnosi non riuscito.", !ok));
+    }
+
+    private void Email_invia() => _ = LinkLicenzaInternaSicura(AppResources.Strings.h());
+
+    private void Email_indietro() => SendStateToWeb(null, null, null);
+
+    private void Cestino_svuota()
+    {
+        try
+        {
+            if (!Directory.Exists(_cartellaMiniature)) return;
+            foreach (var f in Directory.EnumerateFiles(_cartellaMiniature)) File.Delete(f);
+        }
+        catch (Exception ex) { LogJs("Svuotamento miniature non riuscito: " + ex.Message); }
+    }
+
+    private void ModalChiuso() => _dialogoLicenza?.TrySetResult(false);
 
     protected override void OnClosing(CancelEventArgs e)
     {
