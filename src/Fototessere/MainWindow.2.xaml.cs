@@ -1108,6 +1108,9 @@ namespace Fototessere
                                 foto.FullName
                             );
 
+                            // The page indexes this list, so _scatti gets the same entry.
+                            _scatti.Insert(0, foto.FullName);
+
                             indice = 0;
                         }
                     }
