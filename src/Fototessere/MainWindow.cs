@@ -18,9 +18,6 @@ namespace Fototessere
 {
     public partial class MainWindow : Window
     {
-        // =========================================================
-        //  CICLO DI VITA
-        // =========================================================
         // Stato della licenza (ultimo esito del server, salvato in StatoLicenzaFile)
         private string? _chiaveLicenza;
         private bool _licenzaAttiva;
@@ -40,6 +37,9 @@ namespace Fototessere
         private CancellationTokenSource? _heartbeatCts;
         private int _heartbeatFalliti;
 
+        // =========================================================
+        //  CICLO DI VITA
+        // =========================================================
         private async void Window_Loaded(object sender, RoutedEventArgs e)
         {
             CrashReporter.SendPendingLogs();
