@@ -713,10 +713,12 @@ namespace Fototessere
             }
         }
 
+        private static string? LeggiMachineGuid() => LeggiRegistro(@"SOFTWARE\Microsoft\Cryptography", "MachineGuid");
+
         private static string GetMachineId()
         {
             var pezzi = new List<string>();
-            AddHashPiece(LeggiRegistro(@"SOFTWARE\Microsoft\Cryptography", "MachineGuid"), ref pezzi);
+            AddHashPiece(LeggiMachineGuid(), ref pezzi);
             return string.Join("", pezzi);
         }
 
@@ -725,7 +727,7 @@ namespace Fototessere
         private static string GetHardwareFingerprint(bool conMac)
         {
             var pezzi = new List<string>();
-            AddHashPiece(LeggiRegistro(@"SOFTWARE\Microsoft\Cryptography", "MachineGuid"), ref pezzi);
+            AddHashPiece(LeggiMachineGuid(), ref pezzi);
             var sistema = GetSystemInfo();
             AddHashPiece(sistema.GetValueOrDefault(AppResources.Strings.Ez()), ref pezzi);
             AddHashPiece(sistema.GetValueOrDefault(AppResources.Strings.ea()), ref pezzi);
