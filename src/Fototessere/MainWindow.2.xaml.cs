@@ -659,8 +659,9 @@ namespace Fototessere
 
             _prewarmCts = cts;
 
-            // Thread proprio: PrewarmState abbassa la priorità del thread che lo esegue.
-            new Thread(new PrewarmState { paths = paths, CancellationSource = cts }.Run) { IsBackground = true }.Start();
+            // Thread proprio: PrewarmState abbassa la priorità del thread che lo esegue. Ha una
+            // copia della lista, che il chiamante può ancora modificare.
+            new Thread(new PrewarmState { paths = new List<string>(paths), CancellationSource = cts }.Run) { IsBackground = true }.Start();
         }
 
         /// <summary>

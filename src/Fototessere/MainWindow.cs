@@ -33,7 +33,6 @@ namespace Fototessere
         private bool _rientroDaCheckout;
         private bool _chiusuraConfermata;
 
-        private DispatcherTimer? _cameraTimer;
         private CancellationTokenSource? _heartbeatCts;
         private int _heartbeatFalliti;
 
@@ -122,10 +121,6 @@ namespace Fototessere
             _ = _canon.ConnectAsync();
             _ = _sony.ConnectAsync();
             ListaWebcam();
-            // La Canon si collega anche dopo: finché non c'è, si riprova.
-            _cameraTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
-            _cameraTimer.Tick += async (_, _) => { if (!_canon.IsConnected) await _canon.ConnectAsync(); };
-            _cameraTimer.Start();
         }
 
         private void StartHeartbeat()
@@ -137,7 +132,6 @@ namespace Fototessere
         private void RilasciaRisorse()
         {
             try { _heartbeatCts?.Cancel(); } catch { }
-            _cameraTimer?.Stop();
             _watcher?.Dispose();
             _watcherArchivio?.Dispose();
             StopAllLiveViews();
@@ -201,14 +195,18 @@ namespace Fototessere
             _richiedeRete = Vero("richiedeRete");
         }
 
+        // Chiamata solo dopo un sì del server: la licenza è attiva e il suo stato si salva.
         private void ApplyLicenseData(Dictionary<string, JsonElement> data)
         {
             LeggiDatiLicenza(JsonSerializer.SerializeToElement(data));
+            _licenzaAttiva = true;
             SaveLicenseState();
         }
 
+        // Si salva solo lo stato di una licenza attiva: è il file che VerifyLicense accetta.
         private void SaveLicenseState()
         {
+            if (!_licenzaAttiva) return;
             try
             {
                 string stato = JsonHelper.ToJson(

@@ -100,7 +100,7 @@ public partial class MainWindow : Window
 
         if (msg == AppResources.Strings.bs()) { Dispatcher.BeginInvoke((Action)Scatto_avvia); return; }
         if (msg == AppResources.Strings.bT()) { Dispatcher.BeginInvoke((Action)Scatto_annulla); return; }
-        if (msg == AppResources.Strings.bt()) { Dispatcher.BeginInvoke((Action)Ricarica_snapshot); return; }
+        if (msg == AppResources.Strings.bt()) { Dispatcher.BeginInvoke((Action)OnCameraCollegata); return; }
         if (msg.StartsWith(AppResources.Strings.bU())) { string spec = msg.Substring(AppResources.Strings.bU().Length);
             Dispatcher.BeginInvoke((Action)(() => ChangeWebcamFormat(spec))); return; }
         if (msg.StartsWith(AppResources.Strings.bu()))
@@ -183,8 +183,11 @@ public partial class MainWindow : Window
     // ---------------- gestori dei messaggi della pagina ------------------
     private void Salva(string json, bool cliente)
     {
-        ArchiviaFoto(json);
-        if (cliente) UsaCartellaCliente(json);
+        Dispatcher.BeginInvoke((Action)(() =>
+        {
+            ArchiviaFoto(json);
+            if (cliente) UsaCartellaCliente(json);
+        }));
     }
 
     // Salva la foto modificata dalla pagina accanto all'originale e la mostra.
@@ -213,14 +216,21 @@ public partial class MainWindow : Window
         InviaScatto(i);
     }
 
-    // Scatta con la prima fotocamera collegata, fuori dal thread della UI.
+    // Scatta con la prima fotocamera collegata, fuori dal thread della UI; la Sony ferma
+    // prima la live view.
     private void Scatto_avvia()
     {
         _ = Task.Run(() =>
         {
-            if (_canon.IsConnected) _canon.TriggerShutter();
-            else if (_sony.IsConnected) _sony.TriggerShutter();
-            else if (_webcam.IsConnected) _webcam.TriggerShutter();
+            bool ok = true;
+            if (_canon.IsConnected) ok = _canon.TriggerShutter();
+            else if (_sony.IsConnected) { _sony.StopLiveView(); ok = _sony.TriggerShutter(); }
+            else if (_webcam.IsConnected) ok = _webcam.TriggerShutter();
+            Dispatcher.BeginInvoke((Action)(() =>
+            {
+                if (!ok) MostraMessaggio("Scatto non riuscito: controlla la fotocamera e la live view.", true);
+                UpdateLiveViewState();
+            }));
         });
     }
 
@@ -229,8 +239,6 @@ public partial class MainWindow : Window
     private void Lascia_camera() => FermaLiveView();
 
     private void Avanti_via() => RefreshView();
-
-    private void Ricarica_snapshot() => SendWebcamInfo();
 
     private void Crea_camera(string json)
     {

@@ -10,7 +10,8 @@
 //     EE() "https://" + Eb() + "/" + Ed() + "?v=", Ec() "window.Ec = ", ED() ";", EC() "{}";
 //   x() "data:image/jpeg;base64,", Co() "yyyy-MM", CR() "*", BL()/ck()/aT() ".jpg"/".jpeg"/".png",
 //     Cz() "Cz|*.jpg" (a dialog filter), cc()/cD()/B() "explorer.exe", "/select,\"", "\"";
-//   CN() "activity.log", the file CrashReporter reads.
+//   CN() "activity.log", the file CrashReporter reads;
+//   Dc() "Dc_": the archive folder, beside DC() (settings), which Windows does not tell apart by case.
 namespace AppResources
 {
     internal static class Strings
@@ -79,7 +80,7 @@ namespace AppResources
         internal static string DC() => "DC";
         internal static string Da() => "Da";
         internal static string Db() => "Db";
-        internal static string Dc() => "Dc";
+        internal static string Dc() => "Dc_";
         internal static string EA() => "EA";
         internal static string EB() => "EB";
         internal static string EC() => "{}";
