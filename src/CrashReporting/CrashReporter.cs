@@ -86,7 +86,7 @@ namespace CrashReporting
                 Directory.CreateDirectory(Path.GetDirectoryName(PendingFile)!);
                 // Only one pending report exists; each new report replaces the previous one.
                 File.WriteAllText(PendingFile, payload);
-                // Not awaited; on a 2xx InviaPending deletes the file just written.
+                // Not awaited; on a 2xx InviaPending deletes the file if it still holds this report.
                 if (!fatale) _ = InviaPending(payload);
             }
             catch { }
@@ -137,7 +137,7 @@ namespace CrashReporting
             {
                 if (!File.Exists(PendingFile)) return;
                 // Startup waits at most 4 s; a slower POST keeps going in the background and can
-                // still delete the file.
+                // still delete the file, unless a newer report has replaced it.
                 InviaPending(File.ReadAllText(PendingFile)).Wait(TimeSpan.FromSeconds(4));
             }
             catch { }
@@ -153,7 +153,7 @@ namespace CrashReporting
                 using (var content = new StringContent(payload, Encoding.UTF8, "application/json"))
                 using (var response = await _http.PostAsync(Url, content).ConfigureAwait(false))
                     if (response.IsSuccessStatusCode)
-                        try { File.Delete(PendingFile); } catch { }   // 2xx → via; se salta, alla prossima riprova
+                        try { if (File.ReadAllText(PendingFile) == payload) File.Delete(PendingFile); } catch { }   // 2xx → via, se nel frattempo non è stato sostituito; se salta, alla prossima riprova
             }
             catch { }                                                 // nessun retry
         }
