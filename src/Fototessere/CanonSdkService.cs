@@ -143,6 +143,9 @@ namespace Fototessere
         private bool ConnectInternal()
         {
             if (_connected) return true;
+            // A camera left by a shutdown event or a failed session is released before a new one
+            // is taken.
+            DisconnectInternal();
 
             // The list handle is released in the finally below; only the camera reference taken
             // from it is kept.
@@ -260,10 +263,10 @@ namespace Fototessere
 
                 var err = EDSDKLib.EDSDK.EdsCreateFileStream(path,
                     EDSDKLib.EDSDK.EdsFileCreateDisposition.CreateAlways, EDSDKLib.EDSDK.EdsAccess.ReadWrite, out stream);
-                if (err != 0) return;
-                // On failure neither DownloadComplete nor PhotoReady happens; the finally still
-                // frees stream and item.
-                if (EDSDKLib.EDSDK.EdsDownload(item, info.Size, stream) != 0) return;
+                if (err == 0) err = EDSDKLib.EDSDK.EdsDownload(item, info.Size, stream);
+                // On failure the transfer is cancelled and reported; neither DownloadComplete nor
+                // PhotoReady happens, and the finally still frees stream and item.
+                if (err != 0) { try { EDSDKLib.EDSDK.EdsDownloadCancel(item); } catch { } RaiseError("Download della foto non riuscito: " + name); return; }
                 EDSDKLib.EDSDK.EdsDownloadComplete(item);
 
                 Logger?.Invoke("[Canon OK] shot saved → " + name);
@@ -281,8 +284,8 @@ namespace Fototessere
         {
             if (ev == EDSDKLib.EDSDK.StateEvent_Shutdown)
             {
-                // Only the flag is cleared here; the camera handle stays until Disconnect releases
-                // it.
+                // Only the flag is cleared here; the camera handle stays until Disconnect or the
+                // next connect releases it.
                 _connected = false;
                 RaiseError("Fotocamera spenta o scollegata.");
             }

@@ -240,8 +240,9 @@ public partial class MainWindow : Window
                 ("jpegBase64", dati)
             }));
         }
-        catch
+        catch (Exception ex)
         {
+            MostraMessaggio("Foto non leggibile: " + ex.Message, true);
         }
     }
 

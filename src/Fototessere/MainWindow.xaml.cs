@@ -367,7 +367,7 @@ public partial class MainWindow : Window
             Directory.CreateDirectory(cartella);
             File.WriteAllBytes(NomeLibero(Path.Combine(cartella, NomeSicuro(nome))), bytes);
         }
-        catch { }
+        catch (Exception ex) { LogJs("Archiviazione non riuscita: " + ex.Message); }
     }
 
     /// <summary>

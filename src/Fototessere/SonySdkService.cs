@@ -127,8 +127,9 @@ public sealed class SonySdkService : IDisposable
     /// <summary>Fa il connect in background con tentativi ripetuti: USB se IP vuoto, Ethernet se IP configurato.</summary>
     public Task<bool> ConnectAsync()
     {
-        // Each call replaces the token source without cancelling the old one, so Riavvia cancels
-        // first to stop any previous loop.
+        // Each call cancels the previous token source before replacing it, so the loops of an
+        // earlier connection (its poll loop included) stop and never outlive Riavvia or Dispose.
+        try { _cts?.Cancel(); } catch { }
         _cts = new CancellationTokenSource();
         var ct = _cts.Token;
         var t = Task.Run(async () =>
@@ -252,8 +253,9 @@ public sealed class SonySdkService : IDisposable
 
     private void StartPollLoop(CancellationToken ct)
     {
-        // Prevents a second poll loop from running when a reconnect calls this while the earlier
-        // one is still alive.
+        // The earlier loop's token was cancelled by ConnectAsync: it gets a moment to end, so it is
+        // not kept in place of this one; a loop still alive after that prevents a second one.
+        try { _photoTask?.Wait(500); } catch { }
         if (_photoTask is { IsCompleted: false }) return;
         _photoTask = Task.Run(() => PollLoop(ct));
     }

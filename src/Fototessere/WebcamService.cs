@@ -413,9 +413,9 @@ public static async Task<List<InfoWebcam>> ListaAsync()
                 // The folder is created if missing. With the default empty folder, the call throws
                 // and the shot is only logged.
                 Directory.CreateDirectory(_saveFolder);
-                // The name has a resolution of one second, so two shots in the same second
-                // overwrite each other.
-                string path = Path.Combine(_saveFolder, "Scatto_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".jpg");
+                // The name carries the milliseconds, so two shots in the same second keep their own
+                // files.
+                string path = Path.Combine(_saveFolder, "Scatto_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".jpg");
                 await File.WriteAllBytesAsync(path, jpeg);
                 Log("[webcam] scatto salvato: " + Path.GetFileName(path));
                 _ui.BeginInvoke(() => PhotoReady?.Invoke(path));
