@@ -1,2 +1,2 @@
-// Prints the Visual Studio instances found under SETUP_INSTANCES_DIR as a JSON array.
+// Prints the Visual Studio instances installed on this machine as a JSON array.
 VisualStudioConfiguration.Main.PrintJson();

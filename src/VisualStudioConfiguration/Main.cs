@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using den;
+using Microsoft.VisualStudio.Setup.Configuration;
 
 namespace VisualStudioConfiguration
 {
@@ -10,7 +10,7 @@ namespace VisualStudioConfiguration
     {
         public static void PrintJson()
         {
-            var enumerator = new SetupConfigurationClass().EnumAllInstances();
+            var enumerator = new SetupConfiguration().EnumAllInstances();
 
             var fetched = 0;
             // Next is asked for one item at a time, so this single slot is reused each loop.
