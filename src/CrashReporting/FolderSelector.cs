@@ -139,9 +139,9 @@ internal static class FolderSelector
                 // so far.
                 try
                 {
-                    foreach (var nip in Directory.EnumerateDirectories(sotto))
+                    foreach (var nipote in Directory.EnumerateDirectories(sotto))
                     {
-                        totale += ContaImmaginiSottotetto(nip, TETTO - totale);
+                        totale += ContaImmaginiSottotetto(nipote, TETTO - totale);
                         if (totale >= TETTO) return totale;
                     }
                 }

@@ -57,12 +57,12 @@ public partial class MainWindow : Window
         {
             var cfg = CaricaConfig();
 
-            int.TryParse(cfg.GetValueOrDefault(Base.configHq), out int configHq);
+            int.TryParse(cfg.GetValueOrDefault(Base.configEsposizione), out int esposizione);
 
-            int.TryParse(cfg.GetValueOrDefault(Base.configWidth), out int hqWidth);
-            int.TryParse(cfg.GetValueOrDefault(Base.configHeight), out int hqHeight);
+            int.TryParse(cfg.GetValueOrDefault(Base.configWbKelvin), out int wbKelvin);
+            int.TryParse(cfg.GetValueOrDefault(Base.configContrasto), out int contrasto);
 
-            await _webcam.AvviaAsync(cfg.GetValueOrDefault(Base.configDeviceId), configHq, hqWidth, hqHeight);
+            await _webcam.AvviaAsync(cfg.GetValueOrDefault(Base.configDeviceId), esposizione, wbKelvin, contrasto);
         }
 
         try
@@ -135,9 +135,9 @@ public partial class MainWindow : Window
             AggiornaImpostazioni(cfg =>
             {
                 cfg[Base.configDeviceId] = _webcam.DeviceId;
-                cfg[Base.configHq] = _webcam.Esposizione;
-                cfg[Base.configWidth] = _webcam.WbKelvin;
-                cfg[Base.configHeight] = _webcam.Contrasto;
+                cfg[Base.configEsposizione] = _webcam.Esposizione;
+                cfg[Base.configWbKelvin] = _webcam.WbKelvin;
+                cfg[Base.configContrasto] = _webcam.Contrasto;
             });
         }
         catch (Exception ex) { LogJs("Impostazioni webcam non salvate: " + ex.Message); }
@@ -199,11 +199,11 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            MostraMessaggio(Base.errorephotgrphshar + ex.Message, true);
+            MostraMessaggio(Base.erroreCondivisioneFoto + ex.Message, true);
         }
     }
 
-    private async void ScattaFotoChrome(int indice)
+    private async void InviaScattoGrande(int indice)
     {
         var lettore = new PhotoDataReader();
         // An out-of-range index is ignored silently. The image is resized off the UI thread.
@@ -221,7 +221,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            MessageBox.Show(Base.errorephotgrphchrome + ex.Message, Base.immagineCattura, MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(Base.erroreAperturaFoto + ex.Message, Base.immagineCattura, MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 

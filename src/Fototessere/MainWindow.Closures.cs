@@ -77,7 +77,7 @@ namespace Fototessere
 
             internal void Apply()
             {
-                owner.Host.Owner.PreloadAggiorna(json);
+                owner.Host.Owner.SalvaImpostazioniPagina(json);
             }
         }
 
@@ -91,7 +91,7 @@ namespace Fototessere
 
             internal void Assign()
             {
-                owner.Host.Owner.Stampa_aggiorna(slot, uri);
+                owner.Host.Owner.SalvaModifica(slot, uri);
             }
         }
 
@@ -103,7 +103,7 @@ namespace Fototessere
 
             internal void Select()
             {
-                owner.Host.Owner.Stampa_selezione(nome);
+                owner.Host.Owner.MostraFile(nome);
             }
         }
 

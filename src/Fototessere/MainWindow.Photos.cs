@@ -27,7 +27,7 @@ namespace Fototessere
         private readonly List<string> _scatti = new();
         private string _cartellaCorrente;
 
-        private const int TessereSenzaReteMax = 20;
+        private const int TentativiLetturaMax = 20;
 
         private SonySdkService _sony;
         private WebcamService _webcam;
@@ -619,7 +619,7 @@ namespace Fototessere
             }
         }
 
-        private void SaveToDesktop()
+        private void OpenDesktopFolder()
         {
             if (!LoadFolderPhotos(
                 Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
@@ -808,7 +808,7 @@ namespace Fototessere
         }
 
         // Salva le impostazioni della pagina; un testo che non è un oggetto JSON viene scartato.
-        private void PreloadAggiorna(string j)
+        private void SalvaImpostazioniPagina(string j)
         {
             try
             {
@@ -1167,7 +1167,7 @@ namespace Fototessere
                 {
                     return File.ReadAllBytes(path);
                 }
-                catch (IOException) when (tentativi < TessereSenzaReteMax)
+                catch (IOException) when (tentativi < TentativiLetturaMax)
                 {
                     Thread.Sleep(100);
                 }

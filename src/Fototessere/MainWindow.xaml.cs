@@ -47,8 +47,8 @@ public partial class MainWindow : Window
         if (msg == AppResources.Strings.bh()) { Dispatcher.BeginInvoke((Action)ChooseTessereDrive); return; }
         if (msg == AppResources.Strings.bI()) { Dispatcher.BeginInvoke((Action)OpenTessereFolder); return; }
         if (msg == AppResources.Strings.bi()) { Dispatcher.BeginInvoke((Action)ChooseFileFromDefault); return; }
-        if (msg == AppResources.Strings.bJ()) { Dispatcher.BeginInvoke((Action)SaveToDesktop); return; }
-        if (msg == AppResources.Strings.bj()) { Dispatcher.BeginInvoke((Action)SaveToDesktop); return; }
+        if (msg == AppResources.Strings.bJ()) { Dispatcher.BeginInvoke((Action)OpenDesktopFolder); return; }
+        if (msg == AppResources.Strings.bj()) { Dispatcher.BeginInvoke((Action)OpenDesktopFolder); return; }
         if (msg == AppResources.Strings.bK()) { Dispatcher.BeginInvoke((Action)SendFolderInfo); return; }
 
         if (msg == AppResources.Strings.bk() || msg == AppResources.Strings.bL())
@@ -60,7 +60,7 @@ public partial class MainWindow : Window
         if (msg.StartsWith(AppResources.Strings.bM()) && int.TryParse(msg.AsSpan(6), out int ind))
         { Dispatcher.BeginInvoke((Action)(() => InviaScatto(ind))); return; }        // per indice
         if (msg.StartsWith(AppResources.Strings.bm()) && int.TryParse(msg.AsSpan(6), out int idp))
-        { Dispatcher.BeginInvoke((Action)(() => ScattaFotoChrome(idp))); return; }
+        { Dispatcher.BeginInvoke((Action)(() => InviaScattoGrande(idp))); return; }
 
         // The payload after a fixed thirteen-character prefix must look like "slot:uri"; a missing
         // colon, an empty slot or a non-numeric slot skips the whole else branch, so nothing else
@@ -71,14 +71,14 @@ public partial class MainWindow : Window
             int sep = resto.IndexOf(':');
             if (sep > 0 && int.TryParse(resto.AsSpan(0, sep), out int slot))
             { string uri = resto[(sep + 1)..];
-                Dispatcher.BeginInvoke((Action)(() => Stampa_aggiorna(slot, uri))); return; }
+                Dispatcher.BeginInvoke((Action)(() => SalvaModifica(slot, uri))); return; }
         }
         else
         {
         if (msg == AppResources.Strings.bn()) { Dispatcher.BeginInvoke((Action)SendPrinterInfo); return; }
         if (msg.StartsWith(AppResources.Strings.bO()))
         { string nome = msg.Substring(AppResources.Strings.bO().Length);
-            Dispatcher.BeginInvoke((Action)(() => Stampa_selezione(nome))); return; }
+            Dispatcher.BeginInvoke((Action)(() => MostraFile(nome))); return; }
         if (msg.StartsWith(AppResources.Strings.bo()))
         { string json = msg.Substring(AppResources.Strings.bo().Length);
             Dispatcher.BeginInvoke((Action)(() => PrintImageFromMessage(json))); return; }
@@ -108,7 +108,7 @@ public partial class MainWindow : Window
             Dispatcher.BeginInvoke((Action)(() => Ruota_cam(gradi))); return; }
         if (msg.StartsWith(AppResources.Strings.bV()))
         { string json = msg.Substring(AppResources.Strings.bV().Length);
-            Dispatcher.BeginInvoke((Action)(() => Crea_camera(json))); return; }
+            Dispatcher.BeginInvoke((Action)(() => ConfiguraSony(json))); return; }
         if (msg.StartsWith(AppResources.Strings.bv()))
         { string id = msg.Substring(AppResources.Strings.bv().Length);
             Dispatcher.BeginInvoke((Action)(() => CambiaDispositivo(id))); return; }
@@ -129,7 +129,7 @@ public partial class MainWindow : Window
         if (msg.StartsWith(AppResources.Strings.bZ()))
         { string messaggio = msg.StartsWith(AppResources.Strings.bz()) ? msg.Substring(AppResources.Strings.bz().Length).Trim()
                                           : AppResources.Strings.h();
-            _ = Task.Run(() => LinkLicenzaInternaSicura(messaggio));
+            _ = Task.Run(() => InviaDiagnosi(messaggio));
             return; }
 
         if (msg == AppResources.Strings.CA()) { Dispatcher.BeginInvoke((Action)InitializeAsync); return; }
@@ -173,8 +173,8 @@ public partial class MainWindow : Window
         if (msg == AppResources.Strings.Ck()) { _chiusuraConfermata = true; Dispatcher.BeginInvoke((Action)Close); return; }
         if (msg.StartsWith(AppResources.Strings.CL()))
         { string j = msg.Substring(AppResources.Strings.CL().Length);
-            Dispatcher.BeginInvoke((Action)(() => PreloadAggiorna(j))); return; }
-        if (msg == AppResources.Strings.Cl()) { Dispatcher.BeginInvoke((Action)Cestino_svuota); return; }
+            Dispatcher.BeginInvoke((Action)(() => SalvaImpostazioniPagina(j))); return; }
+        if (msg == AppResources.Strings.Cl()) { Dispatcher.BeginInvoke((Action)Miniature_svuota); return; }
         if (msg == AppResources.Strings.CM()) { Dispatcher.BeginInvoke((Action)ModalChiuso); }
         }
         }
@@ -191,7 +191,7 @@ public partial class MainWindow : Window
     }
 
     // Salva la foto modificata dalla pagina accanto all'originale e la mostra.
-    private void Stampa_aggiorna(int slot, string uri)
+    private void SalvaModifica(int slot, string uri)
     {
         try
         {
@@ -204,7 +204,7 @@ public partial class MainWindow : Window
         catch (Exception ex) { LogJs("Salvataggio modifica non riuscito: " + ex.Message); }
     }
 
-    private void Stampa_selezione(string nome) =>
+    private void MostraFile(string nome) =>
         ApriPercorso(Path.Combine(_cartellaCorrente ?? TessereFolder, Path.GetFileName(nome)));
 
     // Rigenera la miniatura di una foto e la rimanda alla pagina.
@@ -240,7 +240,7 @@ public partial class MainWindow : Window
 
     private void Avanti_via() => RefreshView();
 
-    private void Crea_camera(string json)
+    private void ConfiguraSony(string json)
     {
         try
         {
@@ -266,17 +266,17 @@ public partial class MainWindow : Window
     }
 
     // Invia la diagnosi (log e messaggio) e mostra l'esito nella pagina.
-    private async Task LinkLicenzaInternaSicura(string messaggio)
+    private async Task InviaDiagnosi(string messaggio)
     {
         bool ok = await CrashReporter.SendLogAsync(messaggio);
         await Dispatcher.InvokeAsync(() => MostraMessaggio(ok ? "Diagnosi inviata." : "Invio della diagnosi non riuscito.", !ok));
     }
 
-    private void Email_invia() => _ = LinkLicenzaInternaSicura(AppResources.Strings.h());
+    private void Email_invia() => _ = InviaDiagnosi(AppResources.Strings.h());
 
     private void Email_indietro() => SendStateToWeb(null, null, null);
 
-    private void Cestino_svuota()
+    private void Miniature_svuota()
     {
         try
         {
@@ -517,7 +517,7 @@ public partial class MainWindow : Window
             var bytes = ApplicaFiligrana(Convert.FromBase64String(foto[(idx + 1)..]));
             // Must run after the watermark, because ApplicaFiligrana re-encodes the image and
             // would replace the header; it mutates the array every destination below writes.
-            CreaRitocco(bytes, 300);
+            ImpostaDpi(bytes, 300);
 
             if (tipo == AppResources.Strings.Cv())
             {
@@ -596,7 +596,7 @@ public partial class MainWindow : Window
         });
     }
 
-    private static void CreaRitocco(byte[] jpeg, ushort dpi)
+    private static void ImpostaDpi(byte[] jpeg, ushort dpi)
     {
         // Patches the JFIF APP0 header in place so the file carries a print density; anything that
         // is not a JFIF JPEG starting with APP0 right after SOI is left untouched, and inputs

@@ -19,7 +19,7 @@ namespace Fototessere;
 
 public sealed class WebcamService
 {
-    // Log diagnostico iniettabile (collega a AppLog nella finestra selezione)
+    // Log diagnostico iniettabile (collegato a LogJs della finestra)
     public static Action<string>? Logger;
 
     // Nomi di driver di camere virtuali note (filtraggio "best effort").
@@ -43,7 +43,7 @@ public sealed class WebcamService
     /// <summary>
     /// Exceptions thrown by the logger are swallowed, so logging never breaks capture.
     /// </summary>
-    private static void Log(string i) { try { Logger?.Invoke(i); } catch { } }
+    private static void Log(string msg) { try { Logger?.Invoke(msg); } catch { } }
 
     private readonly System.Windows.Threading.Dispatcher _ui;
     private MediaCapture? _capture;
@@ -145,7 +145,7 @@ public static async Task<List<InfoWebcam>> ListaAsync()
                 .FirstOrDefault(s => s.Info.SourceKind == MediaFrameSourceKind.Color);
             if (src != null)
             {
-                var disp = src.SupportedFormats
+                lista = src.SupportedFormats
                     .Select(frm => new FormatoWebcam(frm.VideoFormat.Width, frm.VideoFormat.Height,
                         CalcolaFps(frm), frm.Subtype))
                     .Where(f => f.Fps >= 5)
@@ -155,7 +155,6 @@ public static async Task<List<InfoWebcam>> ListaAsync()
                     .OrderByDescending(f => f.H)
                     .ThenByDescending(f => f.Fps)
                     .ToList();
-                lista = disp;
             }
         }
         catch (Exception e) { Log("[fmt] lista "+e.Message); }
@@ -327,12 +326,12 @@ public static async Task<List<InfoWebcam>> ListaAsync()
         lock (_frameLock) _lastBgra = null;
     }
 
-    private void OnCaptureFailed(MediaCapture i, MediaCaptureFailedEventArgs j)
+    private void OnCaptureFailed(MediaCapture sender, MediaCaptureFailedEventArgs e)
     {
         // Raised on a capture thread. The flag alone makes IsConnected and IsLiveViewOn false, and
         // the UI is notified through the dispatcher.
         _deviceLost = true;
-        Log("[webcam] MediaCapture.Failed: " + j.Message);
+        Log("[webcam] MediaCapture.Failed: " + e.Message);
         _ui.BeginInvoke(new Action(NotificaCameraCollegata));
     }
 
@@ -428,32 +427,31 @@ public static async Task<List<InfoWebcam>> ListaAsync()
     {
         try
         {
-            using var o = new InMemoryRandomAccessStream();
+            using var stream = new InMemoryRandomAccessStream();
             // qualità JPEG impostata via BitmapPropertySet
-            var po = new BitmapPropertySet
+            var proprieta = new BitmapPropertySet
             {
                 { "ImageQuality", new BitmapTypedValue(qualita, Windows.Foundation.PropertyType.Single) }
             };
-            var encJ = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, o, po);
-            encJ.SetSoftwareBitmap(sb);
-            encJ.BitmapTransform.Rotation = RotToBR(gradi);
+            var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, stream, proprieta);
+            encoder.SetSoftwareBitmap(sb);
+            encoder.BitmapTransform.Rotation = RotToBR(gradi);
             if (maxW > 0 && sb.PixelWidth > maxW)
             {
-                encJ.BitmapTransform.ScaledWidth = (uint)maxW;
+                encoder.BitmapTransform.ScaledWidth = (uint)maxW;
                 // The height is scaled in proportion to the width. For example, 1920x1080 with
                 // maxW 960 gives 960x540. The check uses the width before rotation, so a 90/270
                 // rotation limits the output height instead.
-                encJ.BitmapTransform.ScaledHeight = (uint)Math.Round((double)sb.PixelHeight * maxW / sb.PixelWidth);
+                encoder.BitmapTransform.ScaledHeight = (uint)Math.Round((double)sb.PixelHeight * maxW / sb.PixelWidth);
             }
-            await encJ.FlushAsync();
+            await encoder.FlushAsync();
 
             // The whole encoded stream is read back into a managed array. Any error returns null,
             // which callers treat as "nothing to send".
-            var buf = new byte[o.Size];
-            await o.GetInputStreamAt(0).ReadAsync(buf.AsBuffer(), (uint)o.Size, InputStreamOptions.None);
-            var encJo = buf;
+            var buf = new byte[stream.Size];
+            await stream.GetInputStreamAt(0).ReadAsync(buf.AsBuffer(), (uint)stream.Size, InputStreamOptions.None);
 
-            return encJo;
+            return buf;
         }
         catch { }
         return null;

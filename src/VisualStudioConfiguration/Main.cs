@@ -15,14 +15,14 @@ namespace VisualStudioConfiguration
             var fetched = 0;
             // Next is asked for one item at a time, so this single slot is reused each loop.
             var instances = new ISetupInstance2[1];
-            var instanceses = new List<string>();
+            var jsonItems = new List<string>();
             while (true)
             {
                 enumerator.Next(1, instances, out fetched);
                 // Zero fetched ends enumeration; with no instances this prints [].
                 if (fetched <= 0)
                 {
-                    Console.WriteLine($"[{string.Join(",", instanceses.ToArray())}]");
+                    Console.WriteLine($"[{string.Join(",", jsonItems.ToArray())}]");
                     return;
                 }
 
@@ -30,7 +30,7 @@ namespace VisualStudioConfiguration
                 // fewer instances than exist.
                 try
                 {
-                    instanceses.Add(GetJsonArrayItem(instances[0]));
+                    jsonItems.Add(GetJsonArrayItem(instances[0]));
                 }
                 catch (System.Runtime.InteropServices.COMException)
                 {

@@ -33,16 +33,16 @@ internal static class Base
     internal static readonly string singoloScattoBellezza = "singoloScattoBellezza";
     internal static readonly string immagineCattura = "immagineCattura";
 
-    // Chiavi della configurazione della webcam
+    // Chiavi della configurazione della webcam, come sono salvate in impostazioni.json e lette dalla pagina
     internal static readonly string configDeviceId = "configDeviceId";
-    internal static readonly string configHq = "configHq";
-    internal static readonly string configWidth = "configWidth";
-    internal static readonly string configHeight = "configHeight";
+    internal static readonly string configEsposizione = "configHq";
+    internal static readonly string configWbKelvin = "configWidth";
+    internal static readonly string configContrasto = "configHeight";
 
     // Testi per l'utente
     internal static readonly string nessunalicenzaprog = "Serve una licenza attiva per condividere la foto.";
     internal static readonly string uploadUrlNonValido = "Indirizzo di caricamento non valido.";
-    internal static readonly string errorephotgrphshar = "Condivisione della foto non riuscita: ";
-    internal static readonly string errorephotgrphchrome = "Apertura della foto non riuscita: ";
+    internal static readonly string erroreCondivisioneFoto = "Condivisione della foto non riuscita: ";
+    internal static readonly string erroreAperturaFoto = "Apertura della foto non riuscita: ";
     internal static readonly string errorePaginaRichiesta = "Richiesta non riuscita, riprova più tardi.";
 }
