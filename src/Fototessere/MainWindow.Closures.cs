@@ -216,7 +216,7 @@ namespace Fototessere
                 // the target in at least one direction; otherwise the image fills the page. A
                 // 35x45 mm target is 138x177, so a page wider than about 154.6 or taller than
                 // about 198.2 counts as a large sheet.
-                if (targetWidth == 0 || ((!((double)page.Width > (double)targetWidth * 1.12)) && !((double)page.Height > (double)targetHeight * 1.12)))
+                if (targetWidth == 0 || ((!(page.Width > targetWidth * 1.12)) && !(page.Height > targetHeight * 1.12)))
                 {
                     // A scale within 0.001 of 1 is treated as exactly 1, so the image covers the
                     // whole page with no rounding offset.
@@ -226,8 +226,8 @@ namespace Fototessere
                     }
                     else
                     {
-                        int scaledWidth = (int)Math.Round((double)page.Width * scala);
-                        int scaledHeight = (int)Math.Round((double)page.Height * scala);
+                        int scaledWidth = (int)Math.Round(page.Width * scala);
+                        int scaledHeight = (int)Math.Round(page.Height * scala);
                         // The scaled rectangle is centred; with a scale above 1 the offsets are
                         // negative and the image overflows the page evenly on both sides.
                         dest = new Rectangle((page.Width - scaledWidth) / 2, (page.Height - scaledHeight) / 2, scaledWidth, scaledHeight);
@@ -238,8 +238,8 @@ namespace Fototessere
                     // Marks that the exact-size branch was taken, so the caller can read it back
                     // after printing.
                     foglioGrande = true;
-                    int scaledWidth = (int)Math.Round((double)targetWidth * scala);
-                    int scaledHeight = (int)Math.Round((double)targetHeight * scala);
+                    int scaledWidth = (int)Math.Round(targetWidth * scala);
+                    int scaledHeight = (int)Math.Round(targetHeight * scala);
                     dest = new Rectangle((page.Width - scaledWidth) / 2, (page.Height - scaledHeight) / 2, scaledWidth, scaledHeight);
                 }
 

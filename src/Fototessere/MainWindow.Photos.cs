@@ -250,8 +250,8 @@ namespace Fototessere
                     if (scala > 0 && scala < 1)
                     {
                         g.TranslateTransform(
-                            (float)e.PageBounds.Left,
-                            (float)e.PageBounds.Top
+                            e.PageBounds.Left,
+                            e.PageBounds.Top
                         );
 
                         // 300 / 25.4 is about 11.81. Page bounds are divided by it before the 5 mm
@@ -330,10 +330,9 @@ namespace Fototessere
                         // 100 (for example 300 or 600) are drawn at 300 px per inch in
                         // millimetres. Any other resolution, such as 72 or 96, is drawn with the
                         // bitmap's own DPI.
-                        if ((int)(
-                            Convert.ToInt32(
+                        if (Convert.ToInt32(
                                 (decimal)bmp.HorizontalResolution)
-                            % 100)
+                            % 100
                             == 0)
                         {
                             g.DrawImage(
@@ -981,13 +980,10 @@ namespace Fototessere
 
                 // Reloads the folder after deletion. If no photos are left, the page is sent an
                 // empty list so it does not keep showing the deleted files.
-                var d =
-                    LoadFolderPhotos(
+                if (!LoadFolderPhotos(
                         cartella,
                         null
-                    );
-
-                if (!d)
+                    ))
                 {
                     web.CoreWebView2
                         ?.PostWebMessageAsJson(

@@ -376,8 +376,7 @@ public sealed class SonySdkService : IDisposable
     private void LiveViewLoop(CancellationToken ct)
     {
         // Buffer nativo per il JPEG del live view, liberato in `finally`.
-        const int LV_BUF_SIZE = LvBufferSize;
-        var buf = Marshal.AllocHGlobal(LV_BUF_SIZE);
+        var buf = Marshal.AllocHGlobal(LvBufferSize);
         int noFrames = 0;
         // 15 cycles at 80 ms is about 1.2 s without frames; the budget then doubles to 30 and 60
         // cycles, about 2.4 s and 4.8 s.
@@ -392,10 +391,10 @@ public sealed class SonySdkService : IDisposable
                 try
                 {
                     int len;
-                    lock (_sdkLock) { len = Sony_GetLiveViewJpeg(buf, LV_BUF_SIZE); }
+                    lock (_sdkLock) { len = Sony_GetLiveViewJpeg(buf, LvBufferSize); }
                     // A length above the buffer size is treated as no frame, so the copy never
                     // reads past the native allocation.
-                    if (len > 0 && len <= LV_BUF_SIZE)
+                    if (len > 0 && len <= LvBufferSize)
                     {
                         // Copia il JPEG fuori dal buffer nativo sullo heap gestito.
                         var jpeg = new byte[len];
